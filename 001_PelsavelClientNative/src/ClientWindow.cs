@@ -139,7 +139,7 @@ public sealed class ClientWindow:IAssistanceUi,IDisposable
  /// The ID is shown in groups of three, such as 123 456 789. The password is split after its fourth
  /// character, so the code needs at least four characters.
  /// </summary>
- public void Registered(string sessionId,string code,DateTimeOffset deadline)=>Post(()=>{SetWindowTextW(id,string.Join(" ",sessionId.Chunk(3).Select(c=>new string(c))));SetWindowTextW(password,code[..4]+" "+code[4..]);expires=deadline;});
+ public void Registered(string sessionId,string code,DateTimeOffset deadline)=>Post(()=>{connected=false;SetWindowTextW(id,string.Join(" ",sessionId.Chunk(3).Select(c=>new string(c))));SetWindowTextW(password,code[..4]+" "+code[4..]);expires=deadline;});
  public void Status(string message)=>Post(()=>SetWindowTextW(status,message));
  /// <summary>
  /// Outside tests, each read of this property builds a new clipboard bound to this window.

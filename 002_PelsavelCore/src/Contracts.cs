@@ -58,7 +58,7 @@ public static class AppUpdates
     }
 
     /// <summary>Avvia la copia verificata sotto i dati applicazione locali se superiore.</summary>
-    static bool TryLaunch(string root, string component, Version current)
+    internal static bool TryLaunch(string root, string component, Version current)
     {
         var index = Path.Combine(root, "latest.json");
         if (!File.Exists(index)) return false;
@@ -100,6 +100,21 @@ public static class AppUpdates
         // A certificate without an RSA key is rejected.
         using var publicKey = certificate.GetRSAPublicKey() ?? throw new CryptographicException();
         return Verify(bytes, component, publicKey);
+    }
+
+    /// <summary>Verifica la firma RSA del carico, poi componente, versione, dimensione e formato SHA-256.</summary>
+    internal static UpdatePackage Verify(byte[] bytes, string component, RSA publicKey)
+    {
+        var envelope = JsonSerializer.Deserialize(bytes, Wire.Type<UpdateEnvelope>());
+        if (envelope?.Payload is null || envelope.Signature is null) throw new InvalidDataException("Manifest aggiornamento non valido.");
+        var payload = System.Text.Encoding.UTF8.GetBytes(envelope.Payload);
+        if (!publicKey.VerifyData(payload, Convert.FromBase64String(envelope.Signature), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1))
+            throw new CryptographicException("Firma aggiornamento non valida.");
+        var package = JsonSerializer.Deserialize(payload, Wire.Type<UpdatePackage>());
+        if (package is null || package.Component != component || !VersionIsValid(package.Version) || package.Bytes < 1
+            || package.Sha256 is not { Length: 64 } || !package.Sha256.All(Uri.IsHexDigit))
+            throw new InvalidDataException("Manifest aggiornamento non valido.");
+        return package;
     }
 
     /// <summary>Confronta dimensione e SHA-256 del flusso con il pacchetto, prima di qualsiasi avvio locale.</summary>

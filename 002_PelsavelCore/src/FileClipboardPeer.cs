@@ -57,6 +57,8 @@ public sealed partial class FileClipboardPeer : IDisposable
         lifetime = CancellationTokenSource.CreateLinkedTokenSource(token);
         writer = Task.Run(WritePackets);
         poller = Task.Run(Poll);
+        // Tells the other end that syncing may start, and whether text is understood here.
+        TryMessage(new("enable", Text: clipboard is ITextClipboard ? "text" : null));
     }
 
     private bool Allowed => enabled && !suspended && !disposed && !lifetime.IsCancellationRequested && available();
@@ -241,9 +243,11 @@ public sealed partial class FileClipboardPeer : IDisposable
                         (int)Math.Min(buffer.Length, remaining)), tx.Cancel.Token);
                     if (read == 0) throw new InvalidDataException("File modificato durante la copia.");
                     CheckSend(tx);
-                    // ToArray copies the slice, because the buffer is overwritten on the next
-                    // read.
-                    lock (gate) send(PacketKind.FileTransfer, FileTransfer.Payload(tx.Id, index, buffer.AsSpan(0, read).ToArray()));
+                    // Chunk copies each slice of at most 32 768 bytes, because the buffer is
+                    // overwritten on the next read. The read began at this file offset.
+                    long offset = tx.Files[index].Length - remaining;
+                    for (int part = 0; part < read; part += 32_768)
+                        lock (gate) send(PacketKind.FileChunk, FileTransfer.Chunk(tx.Id, index, offset + part, buffer.AsSpan(part, Math.Min(32_768, read - part))));
                     // The hash covers exactly the bytes sent, and the receiver checks it against
                     // file-done.
                     digest.AppendData(buffer, 0, read);
@@ -251,8 +255,9 @@ public sealed partial class FileClipboardPeer : IDisposable
                     status(Progress("Invio", sent, totalBytes, index + 1));
                 }
                 CheckSend(tx);
-                Message(new("file-done", tx.Id.ToString("N"), null, index,
-                    Convert.ToHexString(digest.GetHashAndReset()).ToLowerInvariant()));
+                // Sent on the chunks' own path: through the queue it could pass the next file's chunks.
+                lock (gate) send(PacketKind.Clipboard, Wire.Serialize(new FileClipboardMessage("file-done", tx.Id.ToString("N"), null, index,
+                    Convert.ToHexString(digest.GetHashAndReset()).ToLowerInvariant())));
             }
             await tx.Completed.Task.WaitAsync(TimeSpan.FromMinutes(5), lifetime.Token);
             CheckSend(tx);

@@ -30,6 +30,20 @@ namespace Pelsavel.Core
                     ?? throw new InvalidDataException();
         }
         /// <summary>
+        /// Refuses an address that is not https and a pin that is not 64 hex digits.
+        /// </summary>
+        public void Validate()
+        {
+            if (!Uri.TryCreate(ServerUrl, UriKind.Absolute, out Uri? uri) || uri.Scheme != Uri.UriSchemeHttps)
+            {
+                throw new InvalidOperationException("Indirizzo del server non valido: usare un indirizzo https.");
+            }
+            if (CertificatePin is not { Length: 64 } || !CertificatePin.All(Uri.IsHexDigit))
+            {
+                throw new InvalidOperationException("Impronta del certificato del server non valida: servono 64 cifre esadecimali.");
+            }
+        }
+        /// <summary>
         /// The pin is the uppercase hex SHA-256 of the certificate's SubjectPublicKeyInfo. Because
         /// the key is pinned rather than the certificate, a renewed certificate with the same key
         /// still passes. The pin's letter case does not matter.

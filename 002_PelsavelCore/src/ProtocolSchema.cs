@@ -1,7 +1,7 @@
 using System.Text.Json;
 using System.Text.Json.Serialization;
 
-namespace Pelsavel.Core;
+namespace Pelsavel.Core.Services.Remote;
 
 /// <summary>
 /// The shared context uses web defaults, so these properties are written as camelCase names such as
@@ -96,4 +96,10 @@ internal sealed class RelayResponse
 {
     public bool Ok { get; init; }
     public string? Error { get; init; }
+}
+
+internal sealed class SecurityBulletin
+{
+    public string Id { get; init; } = "";
+    public string Message { get; init; } = "";
 }

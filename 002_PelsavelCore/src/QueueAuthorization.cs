@@ -20,10 +20,24 @@ public static class QueueAuthorization
         if (!CryptographicOperations.FixedTimeEquals(grant, packet.Data.AsSpan(0, 32)))
         { return null; }
         PacketKind kind = (PacketKind)packet.Data[32];
-        if (kind is not PacketKind.Message and not PacketKind.Clipboard and not PacketKind.FileHeader and not PacketKind.FileChunk)
+        if (kind is not PacketKind.Message and not PacketKind.Clipboard and not PacketKind.Input and not PacketKind.FileChunk)
         { throw new InvalidDataException("Comando non valido."); }
         if (packet.Data.Length - 33 > Limit(kind)) { throw new InvalidDataException("Comando troppo grande."); }
         return new Packet(kind, packet.Data.AsSpan(33).ToArray());
+    }
+
+    /// <summary>
+    /// Builds the Authorized payload that Unwrap reads: the 32 grant bytes, the kind, the payload.
+    /// </summary>
+    public static byte[] Wrap(string grant, PacketKind kind, byte[] payload)
+    {
+        byte[] key = Convert.FromHexString(grant);
+        if (key.Length != 32) { throw new InvalidDataException("Autorizzazione non valida."); }
+        byte[] data = new byte[33 + payload.Length];
+        key.CopyTo(data, 0);
+        data[32] = (byte)kind;
+        payload.CopyTo(data, 33);
+        return data;
     }
 
     private static int Limit(PacketKind kind) => kind switch

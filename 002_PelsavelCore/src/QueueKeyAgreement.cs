@@ -11,7 +11,7 @@ namespace Pelsavel.Core;
 /// </summary>
 public sealed class QueueKeyAgreement : IDisposable
 {
-    private readonly ECDiffieHellman key = ECDiffieHellman.Create(ECCurve.NamedCurves.nistP256);
+    private ECDiffieHellman key = ECDiffieHellman.Create(ECCurve.NamedCurves.nistP256);
     public string PublicKey => Convert.ToBase64String(key.ExportSubjectPublicKeyInfo());
 
     private static ECDiffieHellman Import(string? encoded)
@@ -71,6 +71,16 @@ public sealed class QueueKeyAgreement : IDisposable
             // The raw shared secret is wiped even when HKDF throws.
             CryptographicOperations.ZeroMemory(raw);
         }
+    }
+
+    /// <summary>
+    /// Replaces the key pair, so a new round never reuses the previous public key.
+    /// </summary>
+    public void Rotate()
+    {
+        ECDiffieHellman old = key;
+        key = ECDiffieHellman.Create(ECCurve.NamedCurves.nistP256);
+        old.Dispose();
     }
 
     public void Dispose() { key.Dispose(); }

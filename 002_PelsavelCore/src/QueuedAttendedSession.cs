@@ -76,15 +76,12 @@ public sealed class QueuedAttendedSession
             {
                 try
                 {
-                    var session = await SessionApi.CreateSupport(config, ui, life.Token);
-                    requestId = session.RequestId;
-                    sessionId = session.SessionId;
-                    ui.ShowRequestId(UserFacing.SupportCode(session.RequestId, session.DisplayCode));
-                    ui.Status("In attesa di un tecnico specifico...");
-                    relay = await RelayConnection.Connect(config, "host", life.Token);
-                    control = await Wire.Open(config.WebSocketURL, life.Token);
-                    await Wire.SendJson(control, new AgentRegisterMessage(
-                        "register", ProtocolVersion.Value, "host", sessionId, ProtocolVersion.AgentVersion), life.Token);
+                    // Each round registers anew under a fresh key; nobody is paired yet.
+                    rootId = null;
+                    ownerId = null;
+                    rootEnded = false;
+                    relay = new RelayConnection(config);
+                    control = await relay.QueueHost(QueueHostHello.Local(key.PublicKey), life.Token);
                     // On cancellation the control socket is aborted and the relay disposed, so
                     // blocking receives and relay reads return.
                     using var registration = life.Token.Register(() =>
@@ -92,10 +89,18 @@ public sealed class QueuedAttendedSession
                         ((WebSocket?)control)?.Abort();
                         relay?.Dispose();
                     });
-                    capture = Capture();
+                    var session = await Wire.ReadJson<HostEvent>(control, life.Token);
+                    if (session.Type != "registered" || session.SessionId is null)
+                        throw new InvalidDataException("Registrazione non valida.");
+                    requestId = session.RequestId;
+                    sessionId = session.SessionId;
+                    ui.Registered(sessionId, password, session.Expires.GetValueOrDefault());
+                    ui.Status("In attesa di un tecnico specifico...");
+                    capture ??= Capture();
+                    // Every event of the round is read here; only the end of the root ends it.
                     for (;;)
                     {
-                        var envelope = await Wire.Receive<HostEvent>(control, life.Token);
+                        var envelope = await Wire.ReadJson<HostEvent>(control, life.Token);
                         if (envelope.Type == "resume-invalid")
                         {
                             ui.Status("Ripristino non riuscito. Comunicare un nuovo ID supporto.");
@@ -104,36 +109,36 @@ public sealed class QueuedAttendedSession
                         }
                         if (envelope.Type == "join-query")
                         {
-                            var ticket = new RelayTicket(requestId ?? "", "",
-                                envelope.InviteTechnician ?? "", envelope.TechnicianName ?? "Tecnico", sessionId ?? "");
+                            var ticket = envelope.Offer;
                             string decision;
-                            // A join the backend marks as unavailable is answered without asking
-                            // the customer.
-                            if (envelope.JoinAvailable != true)
+                            // A join without an offer is answered without asking the customer.
+                            if (ticket is null)
                             {
                                 decision = "unavailable";
                             }
                             else
                             {
-                                // prompts keeps at most one consent dialog open at a time. notices
-                                // serialises sends, since a WebSocket allows only one send in
-                                // progress.
-                                await prompts.WaitAsync(life.Token);
+                                // Ask keeps at most one consent dialog open at a time, and no
+                                // answer within 60 seconds counts as a refusal.
                                 try
                                 {
-                                    decision = await ui.ConsentParticipant(ticket.TechnicianName, life.Token)
+                                    decision = await Ask(ticket.TechnicianName, false, life.Token, envelope.ManagedReboot)
                                         ? "accept" : "reject";
                                 }
-                                finally
+                                catch (TimeoutException)
                                 {
-                                    prompts.Release();
+                                    decision = "reject";
                                 }
+                                if (decision != "accept" && rootId is null) ui.Status("In attesa di un tecnico specifico...");
                             }
+                            // notices serialises sends, since a WebSocket allows only one send in
+                            // progress.
                             await notices.WaitAsync(life.Token);
                             try
                             {
                                 await Wire.SendJson(control, new HostNotice(
-                                    "join-response", envelope.PairId, decision, Secrets.Token()), life.Token);
+                                    "join-response", envelope.PairId!, decision, Secrets.Token(),
+                                    envelope.ManagedReboot && decision == "accept"), life.Token);
                             }
                             finally
                             {
@@ -141,106 +146,81 @@ public sealed class QueuedAttendedSession
                             }
                             continue;
                         }
-                        if (envelope.Type is "shutdown-backend-request" or "host-shutdown-request")
+                        if (envelope.Type == "paired" && envelope.Offer is { } technician)
                         {
-                            ui.ShutdownRequestChanged(true);
+                            // A technician joining the running request is served in the
+                            // background, so this loop keeps reading the events its approval
+                            // waits for.
+                            if (rootId is not null)
+                            {
+                                tasks.Add(Task.Run(async () =>
+                                {
+                                    try { await Serve(technician); }
+                                    catch (Exception) { Drop(technician.PairId); }
+                                }));
+                                continue;
+                            }
+                            // The root holds control from the moment it is paired. Managed reboot
+                            // is enabled only for a technician who is not a join.
+                            rootId = ownerId = technician.PairId;
+                            managedReboot = envelope.ManagedReboot && !technician.IsJoin;
+                            try
+                            {
+                                await Task.Run(() => Serve(technician));
+                            }
+                            catch (Exception) when (!life.IsCancellationRequested)
+                            {
+                                // A failed handshake, such as a wrong password, leaves the
+                                // customer waiting with the same codes.
+                                lock (gate) if (peers.Remove(technician.PairId, out var failed)) failed.Dispose();
+                                rootId = ownerId = null;
+                                ui.Status("In attesa di un tecnico specifico...");
+                                continue;
+                            }
+                            ui.Status("Tecnico autorizzato. Assistenza in corso.");
+                            ui.Connected(technician.TechnicianName);
                             continue;
                         }
-                        // Until pairing, every other event type is ignored.
-                        if (envelope.Type != "paired") continue;
-                        rootId = envelope.PairId!;
-                        var technician = new RelayTicket(
-                            requestId!, rootId, envelope.Technician!, envelope.TechnicianName!, envelope.SessionId!);
-                        // Managed reboot is enabled only for a technician who is not a join.
-                        managedReboot = envelope.ManagedReboot && !technician.IsJoin;
-                        // Serve is awaited, not started in the background, because it reads the
-                        // "admit" reply from the same control socket. Running it concurrently
-                        // would put two receivers on one WebSocket.
-                        await Task.Run(() => Serve(technician));
-                        ui.Status("Tecnico autorizzato. Assistenza in corso.");
-                        break;
-                    }
-
-                    var event_ = await Wire.Receive<HostEvent>(
-                        control, TimeSpan.FromSeconds(3), life.Token);
-                    // rootEnded accumulates here. An end event of any kind, or the root's own
-                    // disconnect, marks the root as ended.
-                    rootEnded |= event_.Type is "ended" or "disconnected";
-                    rootEnded |= event_.PairId == rootId && event_.Type == "joined-peer-disconnected";
-                    // A transfer of the root pair ends the whole session.
-                    if (event_.PairId == rootId && event_.Type == "joined-peer-transferred")
-                    {
-                        rootEnded = true;
-                        life.Cancel();
-                    }
-                    else if (event_.Type == "control-owner")
-                    {
-                        lock (gate)
+                        // An end event of the root ends the round. A joined technician that left
+                        // drops out of the roster.
+                        if (envelope.Type is "ended" or "disconnected" or "joined-peer-disconnected")
                         {
-                            ownerId = event_.PairId;
-                            BroadcastRoster();
+                            rootEnded = envelope.PairId == rootId;
+                            if (rootEnded) break;
+                            Drop(envelope.PairId);
+                            continue;
                         }
-                    }
-                    else if (event_.Type == "queue-grant")
-                    {
-                        // A grant for a single peer replaces its grant, rebuilds its file
-                        // clipboard and forces a full image.
-                        lock (gate) if (event_.PairId is { } p && peers.TryGetValue(p, out var peer))
+                        // A transfer of the root pair ends the whole session.
+                        if (envelope.PairId == rootId && envelope.Type == "joined-peer-transferred")
                         {
-                            peer.Grant = event_.Token;
-                            ResetFiles(peer);
-                            peer.NeedsRefresh = true;
-                            Interlocked.Exchange(ref refresh, 1);
+                            rootEnded = true;
+                            life.Cancel();
                         }
-                    }
-                    if (rootId is not null)
-                    {
-                        lock (gate)
+                        else if (envelope.Type == "control-owner")
                         {
-                            if (!rootEnded && peers.TryGetValue(rootId, out var peer))
+                            lock (gate)
                             {
-                                peer.Message(new SessionMessage("participants", null) { Participants = Roster() });
+                                ownerId = envelope.PairId;
+                                BroadcastRoster();
                             }
                         }
-                    }
-                    while (!life.IsCancellationRequested)
-                    {
-                        var notice = await Wire.Receive<HostEvent>(control, life.Token);
-                        if (notice.Type == "shutdown-backend-result")
-                        {
-                            ui.ShutdownBackendChanged(notice.Available == true,
-                                string.IsNullOrWhiteSpace(notice.Reason) ? null : notice.Reason);
-                            continue;
-                        }
-                        if (notice.Type == "host-shutdown-cancelled")
-                        {
-                            ui.ShutdownRequestChanged(false);
-                            continue;
-                        }
-                        if (notice.Type == "join-response")
+                        else if (envelope.Type == "join-response")
                         {
                             lock (gate)
                             {
                                 // A backend decision completes the approval only for a peer that
                                 // is not yet active and not yet decided. Repeated or late answers
-                                // are ignored.
-                                if (notice.PairId is { } pairId
+                                // are ignored. The approver is the root.
+                                if (envelope.PairId is { } pairId
                                     && peers.TryGetValue(pairId, out var joined) && !joined.Active
                                     && !joined.JoinDecision.Task.IsCompleted
-                                    && notice.Text is "accept" or "reject")
+                                    && envelope.Reason is "accept" or "reject")
                                 {
                                     joined.JoinDecision.TrySetResult(new(
-                                        notice.Text == "accept", notice.Token ?? ""));
+                                        envelope.Reason == "accept", rootId ?? ""));
                                 }
-                                continue;
                             }
                         }
-                        // This overwrites any earlier value. The root counts as ended only for an
-                        // end event about the root pair. Any other unhandled notice also ends this
-                        // round.
-                        rootEnded = notice.PairId == rootId
-                            && notice.Type is "ended" or "disconnected" or "joined-peer-disconnected";
-                        break;
                     }
                 }
                 catch (OperationCanceledException) when (external.IsCancellationRequested)
@@ -312,23 +292,7 @@ public sealed class QueuedAttendedSession
                                 candidate.Value.Dispose();
                                 peers.Remove(candidate.Key);
                             }
-                            // If the ended peer held control, control goes back to the root. Any
-                            // local mouse pause and held input are released first. A failed
-                            // control-owner notice cancels the whole session.
-                            if (Equals(ownerId, endedPeer.Ticket.PairId))
-                            {
-                                ReleaseMousePause();
-                                desktop?.ReleaseAll();
-                                ownerId = rootId;
-                                managedReboot &= !endedPeer.Ticket.IsJoin;
-                                Interlocked.Exchange(ref refresh, 1);
-                                BroadcastRoster();
-                                _ = Task.Run(async () =>
-                                {
-                                    try { await Notice("control-owner", rootId!); }
-                                    catch (Exception) { life.Cancel(); }
-                                });
-                            }
+                            if (Equals(ownerId, endedPeer.Ticket.PairId)) ReturnControl(endedPeer);
                         }
                     }
                     // The key agreement is rotated after every round, so the next pairing never
@@ -339,10 +303,15 @@ public sealed class QueuedAttendedSession
                         // A pending join approval completes as rejected, so an AskParticipant
                         // still waiting on it ends instead of hanging.
                         endedPeer.JoinDecision.TrySetResult(new(false, rootId ?? ""));
-                        // The ended peer stays in the dictionary for three seconds after its Stop
-                        // is cancelled, and only then is disposed.
+                        // The stopped peers stay in the dictionary for three seconds after their
+                        // Stop is cancelled, and only then are disposed.
                         await Task.Delay(TimeSpan.FromSeconds(3));
-                        lock (gate) if (peers.Remove(endedPeer.Ticket.PairId)) endedPeer.Dispose();
+                        lock (gate)
+                        {
+                            foreach (var stopped in peers.Values.ToArray()) stopped.Dispose();
+                            peers.Clear();
+                            BroadcastRoster();
+                        }
                     }
                 }
             }
@@ -357,14 +326,49 @@ public sealed class QueuedAttendedSession
             relay?.Dispose();
             control?.Dispose();
             capture = null;
-            ui.PauseState(PauseState.Idle);
-            ui.ParticipantsAllowed(false);
+            ui.MousePauseState("released");
+            ui.Participants([]);
             lock (captureGate)
             lock (gate)
             {
                 ReleaseMousePause();
                 desktop?.ReleaseAll();
                 desktop?.Dispose();
+            }
+        }
+
+        /// <summary>
+        /// Control goes back to the root. Any local mouse pause and held input are released first.
+        /// A failed control-owner notice cancels the whole session. Callers hold gate.
+        /// </summary>
+        private void ReturnControl(Peer endedPeer)
+        {
+            ReleaseMousePause();
+            desktop?.ReleaseAll();
+            ownerId = rootId;
+            managedReboot &= !endedPeer.Ticket.IsJoin;
+            Interlocked.Exchange(ref refresh, 1);
+            BroadcastRoster();
+            _ = Task.Run(async () =>
+            {
+                try { await Notice("control-owner", rootId!); }
+                catch (Exception) { life.Cancel(); }
+            });
+        }
+
+        /// <summary>
+        /// A joined technician that left, was removed or was not admitted drops out of the roster;
+        /// control it held goes back to the root.
+        /// </summary>
+        private void Drop(string? pairId)
+        {
+            lock (gate)
+            {
+                if (pairId is null || pairId == rootId || !peers.Remove(pairId, out var peer)) return;
+                CloseJoinPrompt(peer);
+                peer.Dispose();
+                if (Equals(ownerId, pairId)) ReturnControl(peer);
+                else BroadcastRoster();
             }
         }
 
@@ -387,32 +391,16 @@ public sealed class QueuedAttendedSession
             }
             if (ticket.Queue is not null)
             {
-                var encoder = key.Pair();
-                var payload = Wire.Serialize(new AgentSideMessage(
-                    encoder.PublicKey, ProtocolVersion.AgentVersion, Capabilities(peer)));
-                await Wire.SendJson(control!, new AgentApprovalMessage(
-                    "queue-agent-key", ProtocolVersion.Value, requestId ?? "", rootId ?? "",
-                    sessionId ?? "", technician: encoder.Encrypt(payload)), life.Token);
-                // The control socket must answer with "admit". Anything else aborts the pairing.
-                var join = await Wire.Receive<HostEvent>(control!, life.Token);
-                if (join.Type != "admit") throw new IOException("Merge tecnico non autorizzato.");
-                var resultSide = SideMessage.Read(key.Open(join.Result ?? ""));
-                // The reply must echo this side's public key and agent version, otherwise the
-                // offer is rejected.
-                if (resultSide.Version != ProtocolVersion.AgentVersion || resultSide.PublicKey != encoder.PublicKey)
-                    throw new IOException("Offerta dell'agente non valida.");
-                key.Consume();
-                var socket = await relay!.ConsumeStreamAuthenticated();
-                var secret = key.Confirm(PublicKeyEncoding.FromBase64(resultSide.PublicKey), resultSide.KeyProof);
-                peer.Approver = resultSide.Approver;
-                // A join technician also needs consent, gathered by AskParticipant, before the
-                // secure channel is opened.
-                if (ticket.IsJoin && !await AskParticipant(peer)) throw new IOException("Tecnico collegato non autorizzato.");
+                // Every queue ticket, root or join, opens on the secret both sides derive from the
+                // hub's context.
+                var secret = key.Derive(ticket);
+                var socket = await relay!.Relay(ticket, life.Token);
                 try
                 {
-                    peer.Channel = await Task.Run(() => ticket.IsJoin
-                        ? SecureChannel.OpenQueue(socket, true, secret, ticket, peer.Stop.Token)
-                        : SecureChannel.Open(socket, true, password, ticket, peer.Stop.Token), life.Token);
+                    // A join technician also needs consent, gathered by AskParticipant, before the
+                    // secure channel is opened.
+                    if (ticket.IsJoin && !await AskParticipant(peer)) throw new IOException("Tecnico collegato non autorizzato.");
+                    peer.Channel = await Task.Run(() => SecureChannel.OpenQueue(socket, true, secret, ticket, peer.Stop.Token), life.Token);
                     if (ticket.IsJoin) await Task.Delay(300, life.Token);
                     // The join prompt is closed on both success and failure. JoinPromptClosed
                     // makes the notice to the root go out only once.
@@ -421,15 +409,19 @@ public sealed class QueuedAttendedSession
                 catch (Exception)
                 {
                     CloseJoinPrompt(peer);
+                    socket.Dispose();
                     throw;
                 }
             }
             else
             {
-                var socket = await relay!.ConsumeStreamAuthenticated();
+                var socket = await relay!.Relay(ticket, life.Token);
                 peer.Channel = await Task.Run(() => SecureChannel.Open(
                     socket, true, password, ticket, peer.Stop.Token), life.Token);
             }
+            // The direct path is configured before `hello`, so it is announced among the
+            // capabilities; its route changes show in the status.
+            peer.Channel.ConfigureDirect(config, true, route => { if (route is not null) ui.Status(route); });
             // The peer is marked active, and its grant and files are set, before the reader and
             // writer start. The first packets are therefore already checked against the grant.
             lock (gate)
@@ -440,6 +432,10 @@ public sealed class QueuedAttendedSession
                 ResetFiles(peer);
                 peer.NeedsRefresh = true;
                 BroadcastRoster(peer);
+                // The newly ready peer learns the monitors, its capabilities and its first grant
+                // from `hello`, since the roster broadcast skips it.
+                peer.Message(new SessionMessage("hello", null, desktop!.GetMonitors(), desktop.Monitor,
+                    Capabilities: Capabilities(peer), Grant: peer.Grant, ParticipantId: ticket.PairId, Participants: Roster()));
                 Interlocked.Exchange(ref refresh, 1);
             }
             var writer = Task.Run(() => Write(peer));
@@ -659,25 +655,22 @@ public sealed class QueuedAttendedSession
             {
                 using var deadline = CancellationTokenSource.CreateLinkedTokenSource(peer.Stop.Token);
                 deadline.CancelAfter(TimeSpan.FromSeconds(70));
-                RebootStatus rebootStatus;
+                // The hub learns of the departure before Windows is asked to restart. Any failure not
+                // listed is reported as "reboot-failed".
+                string status;
                 try
                 {
-                    rebootStatus = await ui.ExecuteManagedReboot(deadline.Token).WaitAsync(deadline.Token);
+                    await relay!.DepartForReboot(peer.Ticket, deadline.Token);
+                    await ui.RestartWindows().WaitAsync(deadline.Token);
+                    status = "reboot-started";
                 }
-                finally
+                catch (NotSupportedException) { status = "reboot-unsupported"; }
+                catch (OperationCanceledException) when (deadline.IsCancellationRequested)
                 {
-                    if (deadline.IsCancellationRequested) peer.Stop.Token.ThrowIfCancellationRequested();
+                    peer.Stop.Token.ThrowIfCancellationRequested();
+                    status = "reboot-cancelled";
                 }
-                // Any status not listed is reported as "reboot-failed".
-                string status = rebootStatus switch
-                {
-                    RebootStatus.Started => "reboot-started",
-                    RebootStatus.Unsupported => "reboot-unsupported",
-                    RebootStatus.UnsupportedArchitecture => "reboot-unsupported-architecture",
-                    RebootStatus.InteractiveSessionRequired => "reboot-session-required",
-                    RebootStatus.Cancelled => "reboot-cancelled",
-                    _ => "reboot-failed"
-                };
+                catch (Exception) { status = "reboot-failed"; }
                 peer.Send(PacketKind.Message, Wire.Serialize(new SessionMessage(status, null)));
             }
             finally
@@ -1002,7 +995,7 @@ public sealed class QueuedAttendedSession
                     }
                     if (agreement is not null)
                     {
-                        accepted = await ui.ConsentParticipant(peer.Ticket.TechnicianName, deadline.Token);
+                        accepted = await ui.Consent(peer.Ticket.TechnicianName, false, deadline.Token);
                         if (deadline.IsCancellationRequested) throw new OperationCanceledException(deadline.Token);
                         await notices.WaitAsync(deadline.Token);
                         try

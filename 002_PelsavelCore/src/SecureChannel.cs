@@ -114,6 +114,37 @@ static SecureChannel OpenCore(ClientWebSocket socket,bool host,byte[] key,byte[]
  finally{CryptographicOperations.ZeroMemory(key);}
 }
 
+/// <summary>
+/// Reads the next packet. Direct-path messages are handled here and never returned.
+/// </summary>
+public Packet Read()
+{
+ Span<byte> header=stackalloc byte[5];
+ for(;;)
+ {
+  // The header is the kind byte and a big-endian length; an unknown kind or a length past the
+  // kind's limit fails before the payload is read.
+  stream.ReadExactly(header);
+  var kind=(PacketKind)header[0];var length=BinaryPrimitives.ReadInt32BigEndian(header[1..]);
+  if(length<0||length>PacketLimit(kind))throw new InvalidDataException("Pacchetto troppo grande.");
+  var packet=new Packet(kind,new byte[length]);stream.ReadExactly(packet.Data);
+  if(kind!=PacketKind.Message||!HandleDirect(packet.As<SessionMessage>()))return packet;
+ }
+}
+
+/// <summary>
+/// The offering side's start of the direct path: sends a fresh key with this side's candidates and
+/// falls back to the relay when no direct route is up after 7 s or any step fails.
+/// </summary>
+public async Task OfferDirect()
+{
+ if(directConfig is null||directHost||Interlocked.CompareExchange(ref directStarted,1,0)!=0)throw new InvalidOperationException("Collegamento diretto non disponibile.");
+ var key=RandomNumberGenerator.GetBytes(32);
+ try{var path=await CreateDirect(key);var candidates=await path.Candidates();SendJson(PacketKind.Message,new SessionMessage("direct-offer",Direct:new DirectOffer(key,candidates)));await Task.Delay(7000,directLifetime.Token);if(!transport.IsDirect)transport.FallBack();}
+ catch(Exception){transport.FallBack();}
+ finally{CryptographicOperations.ZeroMemory(key);}
+}
+
 public void SendJson(PacketKind kind,object value)=>Send(kind,Wire.Serialize(value));
 public void Send(PacketKind kind,byte[] payload)
 {

@@ -239,7 +239,11 @@ internal sealed class WebSocketByteStream : Stream
         }
         catch (Exception) { Abort(); }
     }
-    private static bool IsControl(byte[] bytes) => bytes.Length >= 25 && bytes.AsSpan(0, 16).SequenceEqual("PELSAVEL-MUX-V001"u8);
+    /// <summary>
+    /// Control writes the 17-byte marker and then puts the kind over its last byte, so only the
+    /// first 16 bytes are compared.
+    /// </summary>
+    private static bool IsControl(byte[] bytes) => bytes.Length >= 25 && bytes.AsSpan(0, 16).SequenceEqual("PELSAVEL-MUX-V001"u8[..16]);
     private static byte[] Control(byte kind, ulong sequence = 0, ReadOnlySpan<byte> payload = default)
     {
         var bytes = new byte[25 + payload.Length];

@@ -43,4 +43,3 @@ public static class Wire
         ?? throw new InvalidDataException("Tipo di messaggio non supportato."));
 }
 public sealed record AuthenticationSettings(bool RequireMfa = false, string[]? AllowedTechnicians = null, bool MfaEnrollmentSupported = false);
-public sealed record LoginRequest(string Username, string Password, string? Otp = null, string? TrustedDevice = null);

@@ -15,6 +15,7 @@ namespace Pelsavel.Core;
 [JsonSerializable(typeof(RememberedDevice))]
 [JsonSerializable(typeof(ConnectRequest))]
 [JsonSerializable(typeof(ConnectFailure))]
+[JsonSerializable(typeof(ErrorResponse))]
 [JsonSerializable(typeof(RelayTicket))]
 [JsonSerializable(typeof(HostEvent))]
 [JsonSerializable(typeof(HostNotice))]

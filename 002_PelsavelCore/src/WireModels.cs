@@ -1,4 +1,4 @@
-namespace Pelsavel.Core;
+namespace Pelsavel.Core.Models;
 
 using System.Text.Json;
 using System.Text.Json.Serialization;
@@ -185,6 +185,10 @@ public sealed record SupportQueueSnapshot(
 /// </summary>
 public sealed record SupportHistoryPage(IReadOnlyList<object> Sessions, int Total, int Page, int Limit);
 
+/// <summary>Writes and reads enum members by their snake_case names.</summary>
+public sealed class SnakeCaseEnumConverter<T>() : JsonStringEnumConverter<T>(JsonNamingPolicy.SnakeCaseLower)
+    where T : struct, Enum;
+
 // ---- Serialization context -------------------------------------------------
 
 [JsonSourceGenerationOptions(JsonSerializerDefaults.Web)]
@@ -215,4 +219,6 @@ public sealed record SupportHistoryPage(IReadOnlyList<object> Sessions, int Tota
 [JsonSerializable(typeof(QueueConnectRequest))]
 [JsonSerializable(typeof(SupportQueueSnapshot))]
 [JsonSerializable(typeof(SupportHistoryPage))]
-internal partial class WireJsonContext : JsonSerializerContext;
+// The generator names its files after the class alone, so this context cannot share the name of
+// Pelsavel.Core.WireJsonContext.
+internal partial class WireModelsJsonContext : JsonSerializerContext;

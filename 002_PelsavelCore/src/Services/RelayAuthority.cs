@@ -1,0 +1,6 @@
+namespace Pelsavel.Core.Services;
+
+internal static class RelayAuthority
+{
+    public const int ProtocolVersion = 1;
+}
