@@ -192,7 +192,7 @@ public sealed partial class FileClipboardPeer : IDisposable
             (!active.Completion.Task.IsCompleted || (active.RemoteValid && active.Completion.Task.IsCompletedSuccessfully)))) return active.Completion.Task;
         // The previous send is cancelled before it is replaced. Its own finally clears outgoing
         // only if it still points to it.
-        outgoing?.RequestCancel();
+        if (outgoing is { } previous) StopOutgoing(previous);
         var files = snapshot.Paths.Select(path =>
         {
             var info = new FileInfo(path);

@@ -536,6 +536,9 @@ public sealed class QueuedAttendedSession
                 // The grant is captured when the clipboard is built. Once the peer's grant
                 // changes, sends from this instance are silently dropped rather than wrapped under
                 // a stale grant.
+                // File data waits for room in the peer's queue, which a full queue would otherwise
+                // end as congestion.
+                peer.Outgoing.Writer.WaitToWriteAsync(peer.Stop.Token).AsTask().GetAwaiter().GetResult();
                 if (peer.Ticket.Queue is null) peer.Send(kind, data);
                 else if (epoch is not null && Secrets.FixedEquals(epoch,
                     Volatile.Read(ref peer.Grant) ?? ""))

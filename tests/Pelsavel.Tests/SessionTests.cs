@@ -137,7 +137,7 @@ public class SessionTests
         await technician.Open(customer.Ui.Codes.Password);
 
         var paths = Enumerable.Range(0, 3).Select(i => Path.Combine(folder, $"file{i}.bin")).ToArray();
-        for (int i = 0; i < paths.Length; i++) File.WriteAllBytes(paths[i], RandomNumberGenerator.GetBytes(40_000 * (i + 1)));
+        for (int i = 0; i < paths.Length; i++) File.WriteAllBytes(paths[i], RandomNumberGenerator.GetBytes(1_500_000 * (i + 1)));
         Thread.Sleep(500);
         customerClipboard.Copy(paths);
         Wait.Until(() => !technicianClipboard.Pasted.IsEmpty);
