@@ -17,8 +17,8 @@ internal sealed partial class RemotePointer
     private POINT shown;
 
     /// <summary>
-    /// Runs on the overlay thread. hiddenCursor tells that the window is hidden, so the timer
-    /// neither hides it again every tick nor skips showing it when the cursor has not moved.
+    /// Runs on the overlay thread. hiddenCursor tells that the window was hidden, so the timer
+    /// neither hides it again every tick nor leaves it hidden when the cursor has not moved.
     /// </summary>
     private nint Procedure(nint h, uint m, nint w, nint l)
     {
@@ -38,7 +38,7 @@ internal sealed partial class RemotePointer
                     // Centred on the cursor point and kept above other topmost windows.
                     SetWindowPos(h, HWND_TOPMOST, shown.X - SIZE / 2, shown.Y - SIZE / 2,
                         SIZE, SIZE, SWP_NOACTIVATE);
-                    if (hiddenCursor) ShowWindow(h, SW_SHOWNOACTIVATE);
+                    ShowWindow(h, SW_SHOWNOACTIVATE);
                     hiddenCursor = false;
                     InvalidateRect(h, 0, false);
                 }
