@@ -2,42 +2,50 @@ using System;
 using System.IO;
 using System.Security.Cryptography;
 using System.Text;
+using Org.BouncyCastle.Asn1;
+using Org.BouncyCastle.Asn1.Sec;
+using Org.BouncyCastle.Asn1.X509;
+using Org.BouncyCastle.Crypto;
+using Org.BouncyCastle.Crypto.Agreement;
+using Org.BouncyCastle.Crypto.Generators;
+using Org.BouncyCastle.Crypto.Parameters;
+using Org.BouncyCastle.Security;
+using Org.BouncyCastle.Utilities;
+using Org.BouncyCastle.X509;
 
 namespace Pelsavel.Core;
 
 /// <summary>
 /// Holds one P-256 key pair for this side. Its public half is matched against the ticket's host and
-/// technician keys to tell which role this side plays.
+/// technician keys to tell which role this side plays. The agreement runs on BouncyCastle, since
+/// Wine's CNG cannot create the P-256 key that ECDiffieHellman needs.
 /// </summary>
 public sealed class QueueKeyAgreement : IDisposable
 {
-    private ECDiffieHellman key = ECDiffieHellman.Create(ECCurve.NamedCurves.nistP256);
-    public string PublicKey => Convert.ToBase64String(key.ExportSubjectPublicKeyInfo());
+    private AsymmetricCipherKeyPair key = Generate();
+    public string PublicKey => Convert.ToBase64String(SubjectPublicKeyInfoFactory.CreateSubjectPublicKeyInfo(key.Public).GetDerEncoded());
 
-    private static ECDiffieHellman Import(string? encoded)
+    private static AsymmetricCipherKeyPair Generate()
+    {
+        ECKeyPairGenerator generator = new();
+        generator.Init(new ECKeyGenerationParameters(SecObjectIdentifiers.SecP256r1, new SecureRandom()));
+        return generator.GenerateKeyPair();
+    }
+
+    private static ECPublicKeyParameters Import(string? encoded)
     {
         // Length is checked before Base64 decoding. A P-256 SubjectPublicKeyInfo is 91 bytes,
         // which is 124 Base64 characters, well inside these bounds.
         if (encoded is null || encoded.Length is < 80 or > 256)
         { throw new InvalidDataException("Chiave di collegamento non valida."); }
         byte[] raw = Convert.FromBase64String(encoded);
-        ECDiffieHellman peer = ECDiffieHellman.Create();
-        try
-        {
-            peer.ImportSubjectPublicKeyInfo(raw, out int read);
-            // Trailing bytes, other key sizes and other 256-bit curves are all refused, so the
-            // agreement only ever runs on P-256.
-            if (read != raw.Length || peer.KeySize != 256 ||
-                peer.ExportParameters(false).Curve.Oid.Value != ECCurve.NamedCurves.nistP256.Oid.Value)
-            { throw new InvalidDataException("Curva di collegamento non valida."); }
-            return peer;
-        }
-        catch
-        {
-            // The caller never receives the key on failure, so it is disposed here.
-            peer.Dispose();
-            throw;
-        }
+        // Trailing bytes (FromByteArray refuses them), other key types and other curves are all
+        // refused, so the agreement only ever runs on P-256.
+        if (PublicKeyFactory.CreateKey(SubjectPublicKeyInfo.GetInstance(Asn1Object.FromByteArray(raw)))
+            is not ECPublicKeyParameters { Parameters: ECNamedDomainParameters named } peer ||
+            !named.Name.Equals(SecObjectIdentifiers.SecP256r1))
+        { throw new InvalidDataException("Curva di collegamento non valida."); }
+        return peer;
     }
 
     public byte[] Derive(RelayTicket ticket)
@@ -46,7 +54,7 @@ public sealed class QueueKeyAgreement : IDisposable
         bool host = Secrets.FixedEquals(PublicKey, q.HostPublicKey);
         if (!host && !Secrets.FixedEquals(PublicKey, q.TechnicianPublicKey))
         { throw new InvalidDataException("Chiave locale non abbinata."); }
-        using ECDiffieHellman peer = Import(host ? q.TechnicianPublicKey : q.HostPublicKey);
+        ECPublicKeyParameters peer = Import(host ? q.TechnicianPublicKey : q.HostPublicKey);
         using MemoryStream context = new();
         using (BinaryWriter w = new(context, Encoding.UTF8, true))
         {
@@ -61,7 +69,10 @@ public sealed class QueueKeyAgreement : IDisposable
             { w.Write(value ?? throw new InvalidDataException("Identità collegamento mancante.")); }
         }
         byte[] salt = SHA256.HashData(context.ToArray());
-        byte[] raw = key.DeriveRawSecretAgreement(peer.PublicKey);
+        // The raw secret is the shared point's X coordinate, 32 bytes big-endian.
+        ECDHBasicAgreement agreement = new();
+        agreement.Init(key.Private);
+        byte[] raw = BigIntegers.AsUnsignedByteArray(agreement.GetFieldSize(), agreement.CalculateAgreement(peer));
         try
         {
             return HKDF.DeriveKey(HashAlgorithmName.SHA256, raw, 32, salt, Encoding.ASCII.GetBytes("Pelsavel queue TLS-SRP v1"));
@@ -78,10 +89,11 @@ public sealed class QueueKeyAgreement : IDisposable
     /// </summary>
     public void Rotate()
     {
-        ECDiffieHellman old = key;
-        key = ECDiffieHellman.Create(ECCurve.NamedCurves.nistP256);
-        old.Dispose();
+        key = Generate();
     }
 
-    public void Dispose() { key.Dispose(); }
+    /// <summary>
+    /// BouncyCastle keys hold no native handle, so there is nothing to release.
+    /// </summary>
+    public void Dispose() { }
 }

@@ -70,6 +70,7 @@ sealed class Program
     readonly CancellationTokenSource life = new();
     readonly TaskCompletionSource<string> closed = new(TaskCreationOptions.RunContinuationsAsynchronously);
     readonly TaskCompletionSource readerEnded = new(TaskCreationOptions.RunContinuationsAsynchronously);
+    readonly TaskCompletionSource readyTask = new(TaskCreationOptions.RunContinuationsAsynchronously);
     readonly List<Packet> early = [];
     RelayTicket ticket = null!;
     SecureChannel channel = null!;
@@ -147,7 +148,7 @@ sealed class Program
         using var relay = new RelayConnection(config);
         ClientWebSocket socket;
         try { socket = await relay.Relay(ticket, ct); }
-        catch (Exception ex) { Print("failure relay: " + ex.Message); return 4; }
+        catch (Exception ex) { life.Cancel(); Print("failure relay: " + ex.Message); return 4; }
         try
         {
             channel = await Task.Run(() =>
@@ -160,15 +161,17 @@ sealed class Program
         }
         catch (Exception ex)
         {
+            life.Cancel();
             Print("failure handshake: " + ex.Message);
             socket.Dispose();
             return 3;
         }
         Print("channel open");
-        channel.ConfigureDirect(config, false, route => Print("route " + route));
+        // The hub runs on loopback, so its reflected address and the host's candidates are loopback ones.
+        channel.ConfigureDirect(config, false, route => Print("route " + route), allowLoopbackForTests: true);
         // A queue technician can send nothing before its first grant (in hello or participants).
         if (!queue) Ready();
-        else _ = Task.Delay(15_000, ct).ContinueWith(_ => { if (!ready && !ct.IsCancellationRequested) Print("warning no grant after 15 s: settings not sent yet"); }, TaskScheduler.Default);
+        else _ = Task.Delay(15_000, ct).ContinueWith(_ => { if (!ready && !ct.IsCancellationRequested) Print("warning no grant after 15 s: settings not sent yet"); readyTask.TrySetResult(); }, TaskScheduler.Default);
         new Thread(ReadLoop) { IsBackground = true, Name = "channel reader" }.Start();
         new Thread(CommandLoop) { IsBackground = true, Name = "commands" }.Start();
         Console.CancelKeyPress += (_, e) => { e.Cancel = true; closed.TrySetResult("interrupted"); };
@@ -186,14 +189,19 @@ sealed class Program
     void Ready()
     {
         ready = true;
-        SendSettings(60, 1280, 0, true);
-        files = new FileClipboardPeer(clipboard, (kind, data) =>
+        try
         {
-            if (queue && grant is null) { Print($"clipboard-status dropped {kind}: no grant"); return; }
-            Send(kind, data);
-        }, () => true, s => Print("clipboard-status " + s), life.Token, Path.Combine(dir, "cache"));
-        foreach (var packet in early) files.Handle(packet);
-        early.Clear();
+            SendSettings(60, 1280, 0, true);
+            files = new FileClipboardPeer(clipboard, (kind, data) =>
+            {
+                if (queue && grant is null) { Print($"clipboard-status dropped {kind}: no grant"); return; }
+                Send(kind, data);
+            }, () => true, s => Print("clipboard-status " + s), life.Token, Path.Combine(dir, "cache"));
+            foreach (var packet in early) files.Handle(packet);
+            early.Clear();
+        }
+        catch (Exception ex) { Print("error settings: " + ex.Message); }
+        finally { readyTask.TrySetResult(); }
     }
 
     void ReadLoop()
@@ -305,6 +313,8 @@ sealed class Program
 
     void CommandLoop()
     {
+        // Commands wait until packets can be sent (a queue technician's first grant), at most 15 s.
+        readyTask.Task.Wait();
         try
         {
             for (string? line; (line = Console.In.ReadLine()) is not null;)
