@@ -21,6 +21,9 @@ public sealed class QueuedAttendedSession
     {
         using var coordinator = new Coordinator(config, desktopFactory, ui, ct);
         await coordinator.Run();
+        // The caller's cancellation ends Run as cancelled, which the window shows as the end of the
+        // assistance.
+        ct.ThrowIfCancellationRequested();
     }
 
     /// <summary>

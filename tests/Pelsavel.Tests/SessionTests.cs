@@ -40,6 +40,8 @@ public class SessionTests
         hub.Restart();
         Wait.Until(() => customer.Ui.Registrations.Count == 2, TimeSpan.FromSeconds(30));
         Assert.NotEqual(id, customer.Ui.Codes.Id);
+        customer.Dispose();
+        Assert.True(customer.Running.IsCanceled);
     }
 
     [Fact]
