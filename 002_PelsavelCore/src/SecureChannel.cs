@@ -52,7 +52,7 @@ public sealed class SecureChannel:IDisposable
    // Runs in the background. It answers with this side's candidates and falls back to the relay if
    // no direct route is active after 7 s or if any step fails. The offer key is zeroed when the
    // task ends.
-   _=Task.Run(async()=>{try{var path=await CreateDirect(offer.Key);var candidates=await path.Candidates();SendJson(PacketKind.Message,new SessionMessage("direct-answer",null,null,0,55,1600,null,new DirectOffer(null,candidates),null,null,null,null,true));path.Connect(offer.Candidates);await Task.Delay(7000,directLifetime.Token);if(!transport.IsDirect)transport.FallBack();}catch(Exception){transport.FallBack();}finally{CryptographicOperations.ZeroMemory(offer.Key);}});
+   _=Task.Run(()=>Negotiate(offer.Key,offer.Candidates));
   }
   else
   {
@@ -136,11 +136,19 @@ public Packet Read()
 /// The offering side's start of the direct path: sends a fresh key with this side's candidates and
 /// falls back to the relay when no direct route is up after 7 s or any step fails.
 /// </summary>
-public async Task OfferDirect()
+public Task OfferDirect()
 {
  if(directConfig is null||directHost||Interlocked.CompareExchange(ref directStarted,1,0)!=0)throw new InvalidOperationException("Collegamento diretto non disponibile.");
- var key=RandomNumberGenerator.GetBytes(32);
- try{var path=await CreateDirect(key);var candidates=await path.Candidates();SendJson(PacketKind.Message,new SessionMessage("direct-offer",Direct:new DirectOffer(key,candidates)));await Task.Delay(7000,directLifetime.Token);if(!transport.IsDirect)transport.FallBack();}
+ return Negotiate(RandomNumberGenerator.GetBytes(32),null);
+}
+
+/// <summary>
+/// Both sides' start of the direct path: an offer carries the key with this side's candidates; an
+/// answer (to an offer's candidates) carries only the candidates and connects to the offer's.
+/// </summary>
+async Task Negotiate(byte[] key,DirectEndpoint[]? offered)
+{
+ try{var path=await CreateDirect(key);var candidates=await path.Candidates();SendJson(PacketKind.Message,new SessionMessage(offered is null?"direct-offer":"direct-answer",Direct:new DirectOffer(offered is null?key:null!,candidates)));if(offered is not null)path.Connect(offered);await Task.Delay(7000,directLifetime.Token);if(!transport.IsDirect)transport.FallBack();}
  catch(Exception){transport.FallBack();}
  finally{CryptographicOperations.ZeroMemory(key);}
 }
