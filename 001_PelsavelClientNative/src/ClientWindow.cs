@@ -210,10 +210,11 @@ public sealed class ClientWindow:IAssistanceUi,IDisposable
  public static void Error(string text)=>MessageBoxW(0,text,"Assistenza remota Pelsavel",0x10);
  public void Dispose(){closed=true;((IDisposable)localMousePause).Dispose();lifetime?.Dispose();foreach(var font in fonts)DeleteObject(font);NativeGraphics.DisposeImage(logo,logoStream);DeleteObject(whiteBrush);if(icon!=0)DestroyIcon(icon);current=null;}
  /// <summary>
- /// IsDialogMessageW handles Tab navigation, and the newly focused control is then scrolled into
- /// view. After the loop ends, the session task gets up to three seconds to finish.
+ /// IsDialogMessageW handles Tab navigation, and after a key press the newly focused control is
+ /// scrolled into view; other messages, such as the wheel or the scroll bar, leave the view where
+ /// the user put it. After the loop ends, the session task gets up to three seconds to finish.
  /// </summary>
- public void Run(){ShowWindow(handle,5);UpdateWindow(handle);Start();while(GetMessageW(out var message,0,0,0)>0)if(!IsDialogMessageW(handle,ref message)){TranslateMessage(ref message);DispatchMessageW(ref message);}else EnsureFocusVisible();try{running?.Wait(TimeSpan.FromSeconds(3));}catch(Exception){}}
+ public void Run(){ShowWindow(handle,5);UpdateWindow(handle);Start();while(GetMessageW(out var message,0,0,0)>0)if(!IsDialogMessageW(handle,ref message)){TranslateMessage(ref message);DispatchMessageW(ref message);}else if(message.Id==0x0100)EnsureFocusVisible();try{running?.Wait(TimeSpan.FromSeconds(3));}catch(Exception){}}
 
  private sealed record Control(nint Handle,int X,int Y,int Width,int Height,int Size,bool Bold,Placement Placement);
  private enum Placement{Full,LeftHalf,RightHalf,Right,WideAction,Fixed}
