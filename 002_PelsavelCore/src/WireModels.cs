@@ -117,9 +117,11 @@ public enum SessionMessageType
 /// back as top-level properties, so payload fields travel beside the type rather than nested under
 /// "extra".
 /// </summary>
-public sealed record SessionMessage(
-    SessionMessageType Type,
-    [property: JsonExtensionData] Dictionary<string, object?>? Extra = null);
+public sealed record SessionMessage(SessionMessageType Type)
+{
+    // Extension data binds only to a settable property, outside the constructor and initializers.
+    [JsonExtensionData] public Dictionary<string, object?>? Extra { get; set; }
+}
 
 /// <summary>
 /// Numeric fields such as Delta and Sequence are also accepted as quoted strings under the web

@@ -36,6 +36,15 @@ public class RuleTests
     }
 
     [Fact]
+    public void OlderSessionMessagesKeepTheirFieldsBesideTheType()
+    {
+        var json = """{"type":"consent_request","technician":"Mario"}"""u8.ToArray();
+        var message = System.Text.Json.JsonSerializer.Deserialize(json, Pelsavel.Core.Models.WireModelsJsonContext.Default.SessionMessage)!;
+        Assert.Equal(Pelsavel.Core.Models.SessionMessageType.ConsentRequest, message.Type);
+        Assert.Equal("Mario", message.Extra!["technician"]!.ToString());
+    }
+
+    [Fact]
     public void DirectLayerDecryptsThePeerOnceAndDropsReplaysTamperingAndItsOwnEcho()
     {
         var key = RandomNumberGenerator.GetBytes(32);
