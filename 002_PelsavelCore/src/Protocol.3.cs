@@ -146,8 +146,10 @@ namespace Pelsavel.Core
             { return response; }
             using (response)
             {
-                ErrorResponse? error = await response.Content.ReadFromJsonAsync(
-                    Wire.Type<ErrorResponse>(), ct);
+                ErrorResponse? error = null;
+                // An empty or non-JSON body gets the generic message.
+                try { error = await response.Content.ReadFromJsonAsync(Wire.Type<ErrorResponse>(), ct); }
+                catch (JsonException) { }
                 throw new InvalidOperationException(error?.Error ?? "Richiesta rifiutata.");
             }
         }

@@ -591,7 +591,7 @@ public sealed class QueuedAttendedSession
             finally { if (entered) prompts.Release(); }
             lock (gate)
             {
-                if (!ReferenceEquals(mouseConsent, decision)) return;
+                if (!ReferenceEquals(mouseConsent, decision)) { decision.Dispose(); return; }
                 mouseConsent = null;
                 mousePausePending = false;
                 // A refusal or timeout gives "denied". If the peer lost control or its grant
