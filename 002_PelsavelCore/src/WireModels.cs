@@ -215,6 +215,8 @@ public sealed class SnakeCaseEnumConverter<T>() : JsonStringEnumConverter<T>(Jso
 [JsonSerializable(typeof(RebootStatus))]
 [JsonSerializable(typeof(RebootWebSession))]
 [JsonSerializable(typeof(SessionMessage))]
+// The values that SessionMessage.Extra reads, so a read message can be written back.
+[JsonSerializable(typeof(JsonElement))]
 [JsonSerializable(typeof(RemoteInput))]
 [JsonSerializable(typeof(FileClipboardMessage))]
 [JsonSerializable(typeof(QueueHostHello))]

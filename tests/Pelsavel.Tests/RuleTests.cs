@@ -42,6 +42,7 @@ public class RuleTests
         var message = System.Text.Json.JsonSerializer.Deserialize(json, Pelsavel.Core.Models.WireModelsJsonContext.Default.SessionMessage)!;
         Assert.Equal(Pelsavel.Core.Models.SessionMessageType.ConsentRequest, message.Type);
         Assert.Equal("Mario", message.Extra!["technician"]!.ToString());
+        Assert.Equal(json, System.Text.Json.JsonSerializer.SerializeToUtf8Bytes(message, Pelsavel.Core.Models.WireModelsJsonContext.Default.SessionMessage));
     }
 
     [Fact]
