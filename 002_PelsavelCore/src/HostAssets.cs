@@ -1,5 +1,3 @@
-using System;
-
 namespace Pelsavel.Core;
 
 public sealed record HostEvent(string Type, string? SessionId = null, DateTimeOffset? Expires = null, RelayTicket? Offer = null, string? RequestId = null, string? PairId = null, string? Reason = null, bool ManagedReboot = false);

@@ -1,8 +1,4 @@
 using System.Text.Json;
-using LiteNetLib;
-using System.Security.Principal;
-using System.Security.Cryptography;
-using System.Text.Json.Serialization;
 
 namespace Pelsavel.Core;
 

@@ -2,7 +2,6 @@ using System.Net;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Runtime.InteropServices;
-using System.Text.Json.Serialization;
 namespace Pelsavel.Core;
 
 /// <summary>Sent by a host immediately after joining a specific support queue.</summary>

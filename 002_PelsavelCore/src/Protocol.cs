@@ -1,11 +1,7 @@
 using System.Buffers;
 using System.Buffers.Binary;
-using System.Collections;
-using System.IO;
-using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Text;
-using LiteNetLib.Utils;
 
 namespace Pelsavel.Core;
 

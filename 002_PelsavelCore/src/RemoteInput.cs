@@ -1,9 +1,3 @@
-using System.Text.Json;
-using LiteNetLib;
-using System.Security.Principal;
-using System.Security.Cryptography;
-using System.Text.Json.Serialization;
-
 namespace Pelsavel.Core;
 
 /// <summary>

@@ -1,7 +1,3 @@
-using System.Security.Cryptography;
-using System.Text.Json;
-using System.Text.Json.Serialization;
-
 namespace Pelsavel.Core.Services.Authentication;
 
 internal sealed class ConnectRequest

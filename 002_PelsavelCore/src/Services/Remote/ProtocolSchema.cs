@@ -1,9 +1,3 @@
-using System.Diagnostics.CodeAnalysis;
-using System.IO.Compression;
-using System.Security.Cryptography;
-using System.Text.Json;
-using System.Text.Json.Serialization;
-
 namespace Pelsavel.Core.Services.Remote;
 
 internal sealed class QueueHostHello

@@ -1,5 +1,3 @@
-using System.Text.Json.Serialization;
-
 namespace Pelsavel.Core.Services.Remote;
 
 public class SessionMessage
