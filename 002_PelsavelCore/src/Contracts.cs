@@ -36,18 +36,18 @@ public static class AppUpdates
         if (args.Length != 0 || Filename(component) == null) return false;
         try
         {
-            using (var current = WindowsIdentity.GetCurrent())
-                if (new WindowsPrincipal(current).IsInRole(WindowsBuiltInRole.Administrator)) return false;
+            using (var identity = WindowsIdentity.GetCurrent())
+                if (new WindowsPrincipal(identity).IsInRole(WindowsBuiltInRole.Administrator)) return false;
             var root = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Pelsavel",
                 "Aggiornamenti", component);
             Directory.CreateDirectory(root);
-            var current1 = Version.Parse(assembly.ToString(3));
+            var current = Version.Parse(assembly.ToString(3));
             // A missing, corrupt or unsigned local copy falls through to a fresh download.
-            try { if (TryLaunch(root, component, current1)) return true; } catch (Exception) { }
+            try { if (TryLaunch(root, component, current)) return true; } catch (Exception) { }
             _ = Task.Run(async () =>
             {
                 // Failures are ignored. A completed download is only used on the next start.
-                try { await Download(EndpointConfig.Load(), root, component, current1); } catch (Exception) { }
+                try { await Download(EndpointConfig.Load(), root, component, current); } catch (Exception) { }
             });
         }
         catch (Exception) { }
@@ -91,9 +91,9 @@ public static class AppUpdates
     /// <summary>Carica la chiave pubblica RSA dal certificato incorporato e verifica con essa il manifest.</summary>
     internal static UpdatePackage Verify(byte[] bytes, string component)
     {
-        using var ckStream = typeof(AppUpdates).Assembly.GetManifestResourceStream("Pelsavel.Updates.cer")!;
+        using var resource = typeof(AppUpdates).Assembly.GetManifestResourceStream("Pelsavel.Updates.cer")!;
         using var raw = new MemoryStream();
-        ckStream.CopyTo(raw);
+        resource.CopyTo(raw);
         using var certificate = X509CertificateLoader.LoadCertificate(raw.ToArray());
         // A certificate without an RSA key is rejected.
         using var publicKey = certificate.GetRSAPublicKey() ?? throw new CryptographicException();

@@ -713,15 +713,15 @@ public sealed class QueuedAttendedSession
             {
                 while (!peer.Stop.IsCancellationRequested)
                 {
-                    var packet0 = peer.Channel.Read();
+                    var received = peer.Channel.Read();
                     lock (gate)
                     {
                         if (!peer.Active) continue;
                         // Queue peers' packets must unwrap under the current grant. A packet
                         // sealed under an earlier grant comes back null and is dropped.
                         var packet = peer.Ticket.Queue is null
-                            ? packet0
-                            : QueueAuthorization.Unwrap(peer.Grant, packet0);
+                            ? received
+                            : QueueAuthorization.Unwrap(peer.Grant, received);
                         if (packet is null) continue;
                         bool canControl = CanControl(peer);
                         // Input and clipboard from a peer without control are dropped silently.
@@ -792,8 +792,8 @@ public sealed class QueuedAttendedSession
                         }
                         // Only the root may remove a participant, and it cannot remove itself.
                         if (message.Type == "participant-remove" && peer.Ticket.PairId == rootId
-                            && message.TargetPairId is { } originalTarget
-                            && originalTarget != rootId && peers.TryGetValue(originalTarget, out var removed))
+                            && message.TargetPairId is { } removedPairId
+                            && removedPairId != rootId && peers.TryGetValue(removedPairId, out var removed))
                         {
                             removed.EndReason = "removed-by-technician";
                             removed.Stop.Cancel();
