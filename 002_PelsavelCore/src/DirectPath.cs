@@ -29,8 +29,7 @@ internal sealed class DirectPath : IDisposable
         lifetime = CancellationTokenSource.CreateLinkedTokenSource(token);
         layer = new(key, host, reflector, endpoint => reflected.TrySetResult(endpoint));
         var listener = new EventBasedNetListener();
-        var n = new NetManager(listener, layer) { IPv6Enabled = true, AutoRecycle = true, UnconnectedMessagesEnabled = true, UpdateTime = 5, PingInterval = 500, DisconnectTimeout = 2500, ReconnectDelay = 250, MaxConnectAttempts = 24, MtuOverride = 1200, MaxFragmentsCount = 32, ChannelsCount = 8 };
-        manager = n;
+        manager = new NetManager(listener, layer) { IPv6Enabled = true, AutoRecycle = true, UnconnectedMessagesEnabled = true, UpdateTime = 5, PingInterval = 500, DisconnectTimeout = 2500, ReconnectDelay = 250, MaxConnectAttempts = 24, MtuOverride = 1200, MaxFragmentsCount = 32, ChannelsCount = 8 };
         listener.ConnectionRequestEvent += request => { if (manager.ConnectedPeersCount < 16) request.AcceptIfKey("direct-udp-v1"); else request.Reject(); };
         // Only the first connected peer is kept, and connected fires once for it.
         listener.PeerConnectedEvent += candidate => { bool accepted; lock (gate) { accepted = peer is null && !disposed; if (accepted) peer = candidate; } if (accepted) connected(); };

@@ -89,7 +89,7 @@ public sealed class QueuedAttendedSession
                     // blocking receives and relay reads return.
                     using var registration = life.Token.Register(() =>
                     {
-                        ((WebSocket?)control)?.Abort();
+                        control?.Abort();
                         relay?.Dispose();
                     });
                     var session = await Wire.ReadJson<HostEvent>(control, life.Token);
@@ -518,8 +518,8 @@ public sealed class QueuedAttendedSession
                     }
                     if (peer.Ticket.Queue is not null) ResetFiles(peer);
                     else peer.Files?.Suspend(suspended || ownerId != peer.Ticket.PairId);
-                    peer.Message(new SessionMessage("participants", null, null, 0, 55, 1600, null, null,
-                        peer.Grant, peer.Ticket.PairId, roster));
+                    peer.Message(new SessionMessage("participants", Grant: peer.Grant,
+                        ParticipantId: peer.Ticket.PairId, Participants: roster));
                 }
             }
             ui.Participants(roster);
@@ -1103,7 +1103,7 @@ public sealed class QueuedAttendedSession
         {
             // Best-effort: a missing optional notice must not kill video/input.
             try { Send(PacketKind.Message, Wire.Serialize(message)); }
-            catch (System.IO.IOException) { }
+            catch (IOException) { }
         }
 
         public void Dispose()

@@ -12,7 +12,7 @@ namespace Pelsavel.Core;
 
 public sealed class SecureChannel:IDisposable
 {
- readonly WebSocketByteStream transport;readonly Org.BouncyCastle.Tls.TlsProtocol protocol;
+ readonly WebSocketByteStream transport;readonly TlsProtocol protocol;
  readonly object writeGate=new();readonly CancellationTokenSource directLifetime=new();
  readonly Stream stream;
  int disposed;
@@ -64,7 +64,7 @@ public sealed class SecureChannel:IDisposable
   }
   return true;
  }
- SecureChannel(WebSocketByteStream transport,Org.BouncyCastle.Tls.TlsProtocol protocol){this.transport=transport;this.protocol=protocol;stream=protocol.Stream;}
+ SecureChannel(WebSocketByteStream transport,TlsProtocol protocol){this.transport=transport;this.protocol=protocol;stream=protocol.Stream;}
 
 /// <summary>Opens an end-to-end channel. <paramref name="host"/> accepts the client.</summary>
 public static SecureChannel Open(ClientWebSocket socket,bool host,string password,RelayTicket ticket,CancellationToken ct)
