@@ -120,7 +120,7 @@ public static class AppUpdates
         => file.Length == package.Bytes
         && CryptographicOperations.FixedTimeEquals(SHA256.HashData(file), Convert.FromHexString(package.Sha256));
 
-    /// <summary>Scarica solo a higher authenticated version, bind manifest to exact executable, and write each final file atomically.</summary>
+    /// <summary>Scarica solo una versione autenticata più recente, lega il manifest all'eseguibile esatto e scrive ogni file finale in modo atomico.</summary>
     internal static async Task Download(EndpointConfig endpoint, string root, string component, Version current)
     {
         endpoint.Validate();

@@ -9,7 +9,7 @@ namespace Pelsavel.Core;
 /// <param name="Platform">Operating-system description.</param>
 /// <param name="ClientVersion">Client assembly version.</param>
 /// <param name="LocalAddresses">Selected local unicast LAN addresses.</param>
-/// <param name="PublicKey">Ed25519 public key used by the support-queue trust flow.</param>
+/// <param name="PublicKey">P-256 public key used by the support-queue trust flow.</param>
 public sealed record QueueHostHello(
     string Hostname,
     string Platform,
@@ -47,7 +47,7 @@ public sealed record QueueContext(string RequestId, string HostPublicKey, string
 
 /// <summary>Technician request to speak to one named endpoint.</summary>
 /// <param name="RequestId">Hub-issued request identifier.</param>
-/// <param name="PublicKey">Technician Ed25519 public key.</param>
+/// <param name="PublicKey">Technician P-256 public key.</param>
 public sealed record QueueConnectRequest(string RequestId, string PublicKey);
 
 /// <summary>A participant in the dedicated multi-slot support-queue topology.</summary>
