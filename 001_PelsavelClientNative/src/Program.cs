@@ -1,5 +1,3 @@
-using System;
-using Pelsavel.Client.Native;
 using Pelsavel.Core;
 
 namespace Pelsavel.Client.Native;
