@@ -208,7 +208,7 @@ public sealed class ClientWindow:IAssistanceUi,IDisposable
  private static nint Procedure(nint window,uint message,nint wparam,nint lparam)
  {try{return current is{} instance&&instance.handle==window?instance.Message(message,wparam,lparam):DefWindowProcW(window,message,wparam,lparam);}catch(Exception){current?.lifetime?.Cancel();return DefWindowProcW(window,message,wparam,lparam);}}
  public static void Error(string text)=>MessageBoxW(0,text,"Assistenza remota Pelsavel",0x10);
- public void Dispose(){closed=true;((IDisposable)localMousePause).Dispose();lifetime?.Dispose();foreach(var font in fonts)DeleteObject(font);NativeGraphics.DisposeImage(logo,logoStream);DeleteObject(whiteBrush);if(icon!=0)DestroyIcon(icon);current=null;}
+ public void Dispose(){closed=true;localMousePause.Dispose();lifetime?.Dispose();foreach(var font in fonts)DeleteObject(font);NativeGraphics.DisposeImage(logo,logoStream);DeleteObject(whiteBrush);if(icon!=0)DestroyIcon(icon);current=null;}
  /// <summary>
  /// IsDialogMessageW handles Tab navigation, and after a key press the newly focused control is
  /// scrolled into view; other messages, such as the wheel or the scroll bar, leave the view where

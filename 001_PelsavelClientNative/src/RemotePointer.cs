@@ -172,7 +172,7 @@ internal sealed partial class RemotePointer : IDisposable
             // 48.
             window = CreateWindowExW(WS_EX_TOOLWINDOW | WS_EX_TRANSPARENT |
                 WS_EX_NOACTIVATE | WS_EX_LAYERED,
-                cls, "Pelsavel - puntatore del tecnico", WS_POPUP, 0, 0, 48, 48,
+                cls, "Pelsavel - puntatore del tecnico", WS_POPUP, 0, 0, SIZE, SIZE,
                 0, 0, wc.Instance, 0);
             // Covers a Dispose that ran before the window existed. The finally block then destroys
             // the window.
@@ -180,7 +180,7 @@ internal sealed partial class RemotePointer : IDisposable
 
             // Pixels of color 0x00FF00FF, magenta in COLORREF byte order, become fully
             // see-through. With only LWA_COLORKEY set, the alpha value is not applied.
-            SetLayeredWindowAttributes(window, 0x00FF00FFu, 0xFF, LWA_COLORKEY);
+            SetLayeredWindowAttributes(window, TRANSPARENT_KEY, 0xFF, LWA_COLORKEY);
             // Timer 1 fires about every 16 ms on this thread, roughly 60 times a second.
             SetTimer(window, 1, 16, 0);
 
